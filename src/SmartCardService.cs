@@ -621,9 +621,8 @@ namespace UyapImzaPro.Core.SmartCard
                     catch (Exception ex)
                     {
                         // Any other failure at driver level, such as a library that will not load,
-                        // ends the search with its message; later drivers are not tried.
+                        // is logged and the next driver is tried, as detection does.
                         _logger.Error("SmartCard", "İmzalama hatası (" + Path.GetFileName(driverPath) + ")", ex);
-                        return new SignResult { Success = false, ErrorMessage = ex.Message };
                     }
                 }
 

@@ -93,6 +93,25 @@ namespace SmartCard.Tests
         }
 
         [Fact]
+        public async Task SignBytes_SkipsAnEarlierDriverThatFailsToLoad()
+        {
+            // opensc-pkcs11.dll is probed before pkcs11.dll, which holds the card.
+            var broken = Path.Combine(AppContext.BaseDirectory, "opensc-pkcs11.dll");
+            File.WriteAllText(broken, "not a library");
+            try
+            {
+                var service = TestCard.NewService(out _);
+                Assert.True((await service.DetectCardAsync()).IsDetected);
+                var result = await service.SignBytesAsync(Data, TestCard.Pin);
+                Assert.True(result.Success, result.ErrorMessage);
+            }
+            finally
+            {
+                File.Delete(broken);
+            }
+        }
+
+        [Fact]
         public async Task WithoutACard_SigningFails_AndDetectionScansAgain()
         {
             var service = TestCard.NewService(out _);
