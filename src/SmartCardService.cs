@@ -373,14 +373,14 @@ namespace UyapImzaPro.Core.SmartCard
 
                                         // Takes the first certificate object, matching what
                                         // DetectCardInternal reports.
-                                        var certId = certs[0];
-                                        var certDer = ReadCertificateBytes(session, certId);
+                                        var certHandle = certs[0];
+                                        var certDer = ReadCertificateBytes(session, certHandle);
                                         if (certDer == null || certDer.Length == 0)
                                             continue;
 
                                         // The certificate's CKA_ID is the link FindPrivateKey uses
                                         // to pick the key with the same ID.
-                                        var certIdAttr = ReadAttributeBytes(session, certId, CKA.CKA_ID);
+                                        var certIdAttr = ReadAttributeBytes(session, certHandle, CKA.CKA_ID);
 
                                         try
                                         {
